@@ -551,7 +551,7 @@ namespace BraveNor.S2ReportsWCF
                 this.reportViewer1.ServerReport.ReportServerCredentials.NetworkCredentials = irsc.NetworkCredentials;
                 this.reportViewer1.ServerReport.ReportServerUrl = new Uri(rptReportURL);
 
-                if (reportFileType == ReportFileType.PDF)
+                if (reportFileType == ReportFileType.PDF && objparams?.FirstOrDefault(x => x.Name == "StandardGroupSchemeIDs") == null)
                 {
                     // The comma-separated list of names is only honoured for PDF without
                     // StandardGroupSchemeIDs. Other formats use reportName exactly as given.
@@ -730,9 +730,7 @@ namespace BraveNor.S2ReportsWCF
                 this.reportViewer1.ServerReport.ReportServerCredentials.NetworkCredentials = irsc.NetworkCredentials;
                 this.reportViewer1.ServerReport.ReportServerUrl = new Uri(rptReportURL);
 
-                // objparams is dereferenced here before the null check below, so callers must pass
-                // a list, even if it is empty.
-                if (objparams.Where(x => x.Name == "StandardGroupSchemeIDs").FirstOrDefault() == null)
+                if (objparams?.Where(x => x.Name == "StandardGroupSchemeIDs").FirstOrDefault() == null)
                 {
                     this.reportViewer1.ServerReport.ReportPath = rptserver_path + ReportName;
                     if (objparams != null && objparams.Count > 0)

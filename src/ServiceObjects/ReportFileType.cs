@@ -1,0 +1,14 @@
+namespace BraveNor.LIMS.ServiceObjects
+{
+    /// <summary>
+    /// The formats GenerateReport can ask the report server for.
+    /// </summary>
+    public enum ReportFileType
+    {
+        PDF,
+        Excel,
+        Word,
+        HwordOpenXML,
+        ExcelOpenXML
+    }
+}
