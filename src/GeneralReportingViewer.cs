@@ -978,9 +978,9 @@ namespace BraveNor.S2ReportsWCF
                 }
             }
 
-            // The output is opened without truncation, so an existing larger file may keep
-            // trailing bytes beyond the new content. Closing doc also closes the FileStream.
-            iTextSharp.text.pdf.PdfConcatenate doc = new iTextSharp.text.pdf.PdfConcatenate(new FileStream(outputFile, FileMode.OpenOrCreate, FileAccess.Write));
+            // The output is truncated, so an existing larger file keeps no trailing bytes beyond
+            // the new content. Closing doc also closes the FileStream.
+            iTextSharp.text.pdf.PdfConcatenate doc = new iTextSharp.text.pdf.PdfConcatenate(new FileStream(outputFile, FileMode.Create, FileAccess.Write));
             foreach (string reportpdf in pdffileArray)
             {
                 using (iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(GetReportFilePath(OutputPath, reportpdf)))
