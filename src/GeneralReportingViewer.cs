@@ -1013,7 +1013,7 @@ namespace BraveNor.S2ReportsWCF
                 for (int j = 1; j <= app.Workbooks[i].Worksheets.Count; j++)
                 {
                     Microsoft.Office.Interop.Excel.Worksheet sheet = app.Workbooks[i].Worksheets[j];
-                    sheet.Name = excelfileArray[i - 2][1].ToString();
+                    sheet.Name = excelfileArray[excelfileArray.Count + 1 - i][1].ToString();
                     // Each sheet is copied before the current first sheet of the target, so later
                     // copies appear to the left of earlier ones.
                     sheet.Copy(app.Workbooks[1].Worksheets[1]);
