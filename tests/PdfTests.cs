@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Linq;
 using BraveNor.LIMS.ServiceObjects;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -51,7 +50,7 @@ namespace BraveNor.S2ReportsWCF.Tests
                 StandIn.SaveReport(name, folder, name + ".pdf");
             }
 
-            new GeneralReportingViewer().MergePDF(new[] { "C", "A", "B" }.Select(n => n + ".pdf").ToArray(), "merged.pdf", folder);
+            new GeneralReportingViewer().MergePDF(new[] { "C.pdf", "A.pdf", "B.pdf" }, "merged.pdf", folder);
             new GeneralReportingViewer().MergePDF(new[] { "B.pdf", "A.pdf" }, "merged.pdf", folder);
 
             Assert.Equal(new[] { "B", "A" }, PageReports(Read(File.ReadAllBytes(folder + "merged.pdf"))));
