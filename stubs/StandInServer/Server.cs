@@ -12,7 +12,7 @@ using System.Threading;
 
 namespace StandInServer
 {
-    public sealed class Server : IDisposable
+    public sealed class Server
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly TrackingSystem tracking = new TrackingSystem();
@@ -30,11 +30,6 @@ namespace StandInServer
         {
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
         }
 
         private void Serve()
