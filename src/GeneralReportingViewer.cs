@@ -125,7 +125,7 @@ namespace BraveNor.S2ReportsWCF
                 if (IsWCFLogging)
                 {
                     DateTime dateTime2 = DateTime.Now;
-                    Logger.Info("reportViewer1.ServerReport.Render " + deviceInfo.ToString() + "-mimeType-" + mimeType.ToString() + " - Took " + dateTime2.Subtract(dateTime1).TotalMilliseconds + " ms");
+                    Logger.Info("reportViewer1.ServerReport.Render " + deviceInfo + "-mimeType-" + mimeType + " - Took " + dateTime2.Subtract(dateTime1).TotalMilliseconds + " ms");
                 }
 
                 reportMimeType = mimeType;
@@ -793,7 +793,7 @@ namespace BraveNor.S2ReportsWCF
 
                     foreach (string schd in strSchemeIdArray)
                     {
-                        string[] data = schd.Split(',')[0].ToString().Split(':');
+                        string[] data = schd.Split(',')[0].Split(':');
                         var strAnalysisStandard = string.Empty;
                         var strNetCVFormulaID = string.Empty;
                         if (data.Count() > 0)
@@ -815,7 +815,7 @@ namespace BraveNor.S2ReportsWCF
                         if (schemeIDs != null)
                         {
                             objparams[objparams.IndexOf(schemeIDs)].Values.Clear();
-                            objparams[objparams.IndexOf(schemeIDs)].Values.Add(schd.Replace(schd.Split(',')[0].ToString() + ",", ""));
+                            objparams[objparams.IndexOf(schemeIDs)].Values.Add(schd.Replace(schd.Split(',')[0] + ",", ""));
                         }
 
                         if (netCVFormulaID != null)
@@ -832,9 +832,7 @@ namespace BraveNor.S2ReportsWCF
 
                         this.reportViewer1.RefreshReport();
 
-                        string strSchemeId = string.Empty;
-                        strSchemeId = strAnalysisStandard;
-                        strSchemeId = strSchemeId.Replace(" ", "");
+                        string strSchemeId = strAnalysisStandard.Replace(" ", "");
                         string fileName = string.Empty;
 
                         // When the standard part is empty, fileName stays empty and the saved file
@@ -1006,20 +1004,19 @@ namespace BraveNor.S2ReportsWCF
 
             for (int i = excelfileArray.Count - 1; i >= 0; i--)
             {
-                app.Workbooks.Add((Object)excelFiles[i]);
+                app.Workbooks.Add(excelFiles[i]);
             }
             for (int i = 2; i <= app.Workbooks.Count; i++)
             {
                 for (int j = 1; j <= app.Workbooks[i].Worksheets.Count; j++)
                 {
                     Microsoft.Office.Interop.Excel.Worksheet sheet = app.Workbooks[i].Worksheets[j];
-                    sheet.Name = excelfileArray[excelfileArray.Count + 1 - i][1].ToString();
+                    sheet.Name = excelfileArray[excelfileArray.Count + 1 - i][1];
                     // Each sheet is copied before the current first sheet of the target, so later
                     // copies appear to the left of earlier ones.
                     sheet.Copy(app.Workbooks[1].Worksheets[1]);
                 }
             }
-            missing = System.Reflection.Missing.Value;
 
             app.Workbooks[1].SaveAs(outputFile,
                 Microsoft.Office.Interop.Excel.XlFileFormat.xlOpenXMLWorkbook, missing, missing,
