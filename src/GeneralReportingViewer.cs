@@ -791,9 +791,9 @@ namespace BraveNor.S2ReportsWCF
                     var schemeIDs = objparams.Where(x => x.Name == "SchemeIDs").FirstOrDefault();
                     var netCVFormulaID = objparams.Where(x => x.Name == "NetCVFormulaID").FirstOrDefault();
 
-                    foreach (string schd in strSchemeIdArray)
+                    foreach (string schemeId in strSchemeIdArray)
                     {
-                        string[] data = schd.Split(',')[0].Split(':');
+                        string[] data = schemeId.Split(',')[0].Split(':');
                         var strAnalysisStandard = string.Empty;
                         var strNetCVFormulaID = string.Empty;
                         if (data.Count() > 0)
@@ -815,7 +815,7 @@ namespace BraveNor.S2ReportsWCF
                         if (schemeIDs != null)
                         {
                             objparams[objparams.IndexOf(schemeIDs)].Values.Clear();
-                            objparams[objparams.IndexOf(schemeIDs)].Values.Add(schd.Replace(schd.Split(',')[0] + ",", ""));
+                            objparams[objparams.IndexOf(schemeIDs)].Values.Add(schemeId.Replace(schemeId.Split(',')[0] + ",", ""));
                         }
 
                         if (netCVFormulaID != null)
@@ -1078,9 +1078,9 @@ namespace BraveNor.S2ReportsWCF
         /// Hands the tracking answer to the helper and returns the input bytes unchanged.
         /// </summary>
         public byte[] StoreTrackingAnswer(string trackingNumber, byte[] fileContent,
-            string mineType, string storeTrackingAnswerRequestSetting)
+            string mimeType, string storeTrackingAnswerRequestSetting)
         {
-            BraveNor.LIMS.DigitalSignature.QRTrackingSystemHelper.StoreTrackingAnswer(trackingNumber, fileContent, mineType, storeTrackingAnswerRequestSetting);
+            BraveNor.LIMS.DigitalSignature.QRTrackingSystemHelper.StoreTrackingAnswer(trackingNumber, fileContent, mimeType, storeTrackingAnswerRequestSetting);
             return fileContent;
         }
     }
