@@ -327,10 +327,7 @@ namespace BraveNor.S2ReportsWCF
             }
             catch (Exception ex)
             {
-                if (Alert != null)
-                {
-                    errMsg = "SystemError" + Environment.NewLine + ex.Message;
-                }
+                errMsg = "SystemError" + Environment.NewLine + ex.Message;
             }
 
             return bytes;
@@ -444,10 +441,7 @@ namespace BraveNor.S2ReportsWCF
             }
             catch (Exception ex)
             {
-                if (Alert != null)
-                {
-                    errMsg = "SystemError" + Environment.NewLine + ex.Message;
-                }
+                errMsg = "SystemError" + Environment.NewLine + ex.Message;
             }
 
             return bytes;

@@ -130,14 +130,19 @@ namespace BraveNor.S2ReportsWCF.Tests
         {
             string folder = StandIn.NewFolder();
             ReportObjectSO result = Generate("Rep", null, ReportFileType.PDF, password: "wrong");
-            string error = new GeneralReportingViewer().LoadReport("Rep", "/Reports/", null, "rep.pdf", GeneratePDF: true,
-                FileDirectoryToSave: folder, rptAcctName: StandIn.User, rptAcctPWD: "wrong", rptReportURL: StandIn.ReportServerUrl);
 
             Assert.False(result.IsSuccess);
             Assert.Contains("401", result.Message);
-            Assert.StartsWith("SystemError", error);
-            Assert.Contains("401", error);
-            Assert.False(File.Exists(folder + "rep.pdf"));
+            foreach (string fileName in new[] { "rep.pdf", "rep.xls", "rep.doc" })
+            {
+                string error = new GeneralReportingViewer().LoadReport("Rep", "/Reports/", null, fileName,
+                    fileName.EndsWith(".pdf"), fileName.EndsWith(".xls"), fileName.EndsWith(".doc"), false, folder,
+                    StandIn.User, "wrong", "", StandIn.ReportServerUrl);
+
+                Assert.StartsWith("SystemError", error);
+                Assert.Contains("401", error);
+                Assert.False(File.Exists(folder + fileName));
+            }
         }
 
         [Fact]
