@@ -199,7 +199,7 @@ namespace BraveNor.S2ReportsWCF
                             }
                             else
                             {
-                                using (FileStream fs = new FileStream(strFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                                using (FileStream fs = new FileStream(strFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                                 {
                                     fs.Write(bytes, 0, bytes.Length);
                                 }
@@ -311,7 +311,7 @@ namespace BraveNor.S2ReportsWCF
                             }
                             else
                             {
-                                using (FileStream fs = new FileStream(strFilePath, FileMode.OpenOrCreate))
+                                using (FileStream fs = new FileStream(strFilePath, FileMode.Create))
                                 {
                                     fs.Write(bytes, 0, bytes.Length);
                                 }
@@ -425,7 +425,7 @@ namespace BraveNor.S2ReportsWCF
                             }
                             else
                             {
-                                using (FileStream fs = new FileStream(strFilePath, FileMode.OpenOrCreate))
+                                using (FileStream fs = new FileStream(strFilePath, FileMode.Create))
                                 {
                                     fs.Write(bytes, 0, bytes.Length);
                                 }
