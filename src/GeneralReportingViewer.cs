@@ -991,39 +991,45 @@ namespace BraveNor.S2ReportsWCF
             List<string> excelFiles = excelfileArray.Select(x => GetReportFilePath(OutputPath, x[0])).ToList();
             Microsoft.Office.Interop.Excel.Application app = new Microsoft.Office.Interop.Excel.Application();
             app.Visible = false;
-            // Workbook 1 is a blank target, so the source workbooks start at index 2. Interop
-            // collections are 1-based.
-            app.Workbooks.Add("");
-            Object missing = System.Reflection.Missing.Value;
+            try
+            {
+                // Workbook 1 is a blank target, so the source workbooks start at index 2. Interop
+                // collections are 1-based.
+                app.Workbooks.Add("");
+                Object missing = System.Reflection.Missing.Value;
 
-            for (int i = excelfileArray.Count - 1; i >= 0; i--)
-            {
-                app.Workbooks.Add(excelFiles[i]);
-            }
-            for (int i = 2; i <= app.Workbooks.Count; i++)
-            {
-                for (int j = 1; j <= app.Workbooks[i].Worksheets.Count; j++)
+                for (int i = excelfileArray.Count - 1; i >= 0; i--)
                 {
-                    Microsoft.Office.Interop.Excel.Worksheet sheet = app.Workbooks[i].Worksheets[j];
-                    sheet.Name = excelfileArray[excelfileArray.Count + 1 - i][1];
-                    // Each sheet is copied before the current first sheet of the target, so later
-                    // copies appear to the left of earlier ones.
-                    sheet.Copy(app.Workbooks[1].Worksheets[1]);
+                    app.Workbooks.Add(excelFiles[i]);
                 }
+                for (int i = 2; i <= app.Workbooks.Count; i++)
+                {
+                    for (int j = 1; j <= app.Workbooks[i].Worksheets.Count; j++)
+                    {
+                        Microsoft.Office.Interop.Excel.Worksheet sheet = app.Workbooks[i].Worksheets[j];
+                        sheet.Name = excelfileArray[excelfileArray.Count + 1 - i][1];
+                        // Each sheet is copied before the current first sheet of the target, so later
+                        // copies appear to the left of earlier ones.
+                        sheet.Copy(app.Workbooks[1].Worksheets[1]);
+                    }
+                }
+
+                app.Workbooks[1].SaveAs(outputFile,
+                    Microsoft.Office.Interop.Excel.XlFileFormat.xlOpenXMLWorkbook, missing, missing,
+                    false, false, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange,
+                    Microsoft.Office.Interop.Excel.XlSaveConflictResolution.xlUserResolution, missing, missing, missing, true);
             }
-
-            app.Workbooks[1].SaveAs(outputFile,
-                Microsoft.Office.Interop.Excel.XlFileFormat.xlOpenXMLWorkbook, missing, missing,
-                false, false, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange,
-                Microsoft.Office.Interop.Excel.XlSaveConflictResolution.xlUserResolution, missing, missing, missing, true);
-
-            // Every workbook is closed without saving and Excel is quit, so no hidden Excel
-            // instance is left behind by a successful run.
-            for (int i = 1; i <= app.Workbooks.Count; i++)
+            finally
             {
-                app.Workbooks[i].Close(false, System.Type.Missing, System.Type.Missing);
+                // Every workbook is closed without saving and Excel is quit, so no hidden Excel
+                // instance is left behind, even when a step above fails. Closing removes the
+                // workbook from the collection, so they are closed from the last one down.
+                for (int i = app.Workbooks.Count; i >= 1; i--)
+                {
+                    app.Workbooks[i].Close(false, System.Type.Missing, System.Type.Missing);
+                }
+                app.Quit();
             }
-            app.Quit();
         }
 
         /// <summary>
