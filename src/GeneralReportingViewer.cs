@@ -387,7 +387,7 @@ namespace BraveNor.S2ReportsWCF
                     {
                         if (!isCallingFromWeb)
                         {
-                            Process[] pc = System.Diagnostics.Process.GetProcessesByName("EXCEL");
+                            Process[] pc = System.Diagnostics.Process.GetProcessesByName("WINWORD");
                             bool isPCKilled = false;
 
                             foreach (System.Diagnostics.Process p in pc)
