@@ -459,12 +459,12 @@ namespace BraveNor.S2ReportsWCF
             string width = isPortrait ? "8.27" : "11.69";
             string height = isPortrait ? "11.69" : "8.27";
 
-            if (!string.IsNullOrEmpty(pageWidth))
+            if (!string.IsNullOrEmpty(isPortrait ? pageWidth : pageHeight))
             {
                 width = isPortrait ? pageWidth : pageHeight;
             }
 
-            if (!string.IsNullOrEmpty(pageHeight))
+            if (!string.IsNullOrEmpty(isPortrait ? pageHeight : pageWidth))
             {
                 height = isPortrait ? pageHeight : pageWidth;
             }
