@@ -633,7 +633,7 @@ namespace BraveNor.S2ReportsWCF
 
                     // The report is rendered once per entry and each pass overwrites
                     // obj.ReportData, so the result holds the last entry's output. Word formats
-                    // are never rendered on this path, yet IsSuccess is still set.
+                    // are never rendered on this path, so IsSuccess stays false for them.
                     foreach (string schemeId in schemeIds)
                     {
                         string[] data = schemeId.Split(',')[0].Split(':');
@@ -679,9 +679,8 @@ namespace BraveNor.S2ReportsWCF
                         if (reportFileType == ReportFileType.PDF || reportFileType == ReportFileType.Excel || reportFileType == ReportFileType.ExcelOpenXML)
                         {
                             obj.ReportData = RenderReport(reportFileType, isPortrait, pageWidth, pageHeight);
+                            obj.IsSuccess = true;
                         }
-
-                        obj.IsSuccess = true;
                     }
                 }                
             }
