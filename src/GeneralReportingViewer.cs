@@ -146,6 +146,7 @@ namespace BraveNor.S2ReportsWCF
                         catch (Exception ex)
                         {
                             Logger.Error(string.Format("Error saving file in CreatePDF. {0}", strFilePath), ex);
+                            errMsg = "SystemError" + Environment.NewLine + ex.Message;
                         }
                     }
                     else
@@ -267,6 +268,7 @@ namespace BraveNor.S2ReportsWCF
                         catch (Exception ex)
                         {
                             Logger.Error(string.Format("Error saving file in CreateExcel. {0}", strFilePath), ex);
+                            errMsg = "SystemError" + Environment.NewLine + ex.Message;
                         }
                     }
                     else
@@ -381,6 +383,7 @@ namespace BraveNor.S2ReportsWCF
                         catch (Exception ex)
                         {
                             Logger.Error(string.Format("Error save file in CreateWord. {0}", strFilePath), ex);
+                            errMsg = "SystemError" + Environment.NewLine + ex.Message;
                         }
                     }
                     else
