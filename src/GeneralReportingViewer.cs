@@ -70,14 +70,6 @@ namespace BraveNor.S2ReportsWCF
             }
         }
 
-        private object Alert
-        {
-            get
-            {
-                return null;
-            }
-        }
-
         /// <summary>
         /// log4net is configured from the application config every time an instance is created.
         /// </summary>
